@@ -55,7 +55,7 @@ namespace DllDv2Wmv
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool DetectComplete()
 		{
-			return *(byte *)((int)m_pMediatorDv + 16) != 0;
+			return *(byte *)((long)m_pMediatorDv + 16) != 0;
 		}
 
 		public unsafe DvProcessor()
@@ -115,19 +115,19 @@ namespace DllDv2Wmv
 			if (p != null)
 			{
 				MediatorDv * p_1 = p;
-				uint p_2 = (uint)(*(int *)((int)p_1 + 40));
+				ulong p_2 = (ulong)(*(long *)((long)p_1 + 40));
 				if (p_2 != 0U)
 				{
 					Module1.StopTrimmer(p_2);
-					TrimmerDv * s = (TrimmerDv *)(*(int *)((int)p_1 + 40));
+					TrimmerDv * s = (TrimmerDv *)(*(long *)((long)p_1 + 40));
 					if (s != null)
 					{
 						Module1.TrimmerDv_cleanup(s);
 						Module1.delete(s);
 					}
-					*(int *)((int)p_1 + 40) = 0;
+					*(long *)((long)p_1 + 40) = 0;
 				}
-				*(int *)((int)p_1 + 68) = 2;
+				*(int *)((long)p_1 + 68) = 2;
 			}
 		}
 
@@ -137,25 +137,25 @@ namespace DllDv2Wmv
 			if (p != null)
 			{
 				MediatorDv * p_1 = p;
-				uint p_2 = (uint)(*(int *)((int)p_1 + 40));
+				ulong p_2 = (ulong)(*(long *)((long)p_1 + 40));
 				if (p_2 != 0U)
 				{
 					Module1.StopTrimmer(p_2);
-					TrimmerDv * s = (TrimmerDv *)(*(int *)((int)p_1 + 40));
+					TrimmerDv * s = (TrimmerDv *)(*(long *)((long)p_1 + 40));
 					if (s != null)
 					{
 						Module1.TrimmerDv_cleanup(s);
 						Module1.delete(s);
 					}
-					*(int *)((int)p_1 + 40) = 0;
+					*(long *)((long)p_1 + 40) = 0;
 				}
-				*(int *)((int)p_1 + 68) = 6;
+				*(int *)((long)p_1 + 68) = 6;
 			}
 		}
 
 		public unsafe int TaskProgress()
 		{
-			int p = *(int *)((int)m_pMediatorDv + 72);
+			int p = *(int *)((long)m_pMediatorDv + 72);
 			if (p < 0)
 			{
 				p = 0;
@@ -169,7 +169,7 @@ namespace DllDv2Wmv
 
 		public unsafe string TaskName()
 		{
-			int p = *(int *)((int)m_pMediatorDv + 68);
+			int p = *(int *)((long)m_pMediatorDv + 68);
 			if (p != 0)
 			{
 				if (p != 1)
@@ -212,7 +212,7 @@ namespace DllDv2Wmv
 		public unsafe int TaskNum()
 		{
 			MediatorDv * p = m_pMediatorDv;
-			int p_1 = *(int *)((int)p + 68);
+			int p_1 = *(int *)((long)p + 68);
 			switch (p_1)
 			{
 				case 8:
@@ -221,20 +221,20 @@ namespace DllDv2Wmv
 					return 0;
 				}
 			}
-			return *(int *)((int)p + 64) + 1;
+			return *(int *)((long)p + 64) + 1;
 		}
 
 		public unsafe string TaskFileName()
 		{
 			string s = null;
-			char * @as = (char *)((int)m_pMediatorDv + 96);
+			char * @as = (char *)((long)m_pMediatorDv + 96);
 			int t = Module1.lstrlenW(@as);
 			int p = 0;
 			if (0 < t)
 			{
 				do
 				{
-					s = string.Concat(s, (char)(*(ushort *)(p * 2 + (int)@as)));
+					s = string.Concat(s, (char)(*(ushort *)(p * 2 + (long)@as)));
 					p = p + 1;
 				}
 				while (p < t);
@@ -244,7 +244,7 @@ namespace DllDv2Wmv
 
 		public unsafe TaskType TaskType()
 		{
-			switch (*(int *)((int)m_pMediatorDv + 68))
+			switch (*(int *)((long)m_pMediatorDv + 68))
 			{
 				case 0:
 				{
