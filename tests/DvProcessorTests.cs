@@ -12,12 +12,16 @@ public class DvProcessorTests
 
 	static DvProcessorTests()
 	{
+		if (Directory.Exists(Dir))
+		{
+			Directory.Delete(Dir, true);
+		}
 		Directory.CreateDirectory(Dir);
 		foreach (string s in new[] { "a 10:00", "b 11:30", "c 10:05" })
 		{
-			Tool("ffmpeg", "-y -f lavfi -i testsrc=d=2:s=720x576:r=25 -f lavfi -i sine=d=2 -ac 2 -target pal-dv -metadata creation_time=2001-02-03T" + s.Substring(2) + ":00 " + s[0] + ".dv");
+			Tool("ffmpeg", "-f lavfi -i testsrc=d=2:s=720x576:r=25 -f lavfi -i sine=d=2 -ac 2 -target pal-dv -metadata creation_time=2001-02-03T" + s.Substring(2) + ":00 " + s[0] + ".dv");
 		}
-		Tool("ffmpeg", "-y -i concat:a.dv|b.dv|c.dv -c copy clip.avi");
+		Tool("ffmpeg", "-i concat:a.dv|b.dv|c.dv -c copy clip.avi");
 	}
 
 	static string Tool(string exe, string args)

@@ -231,7 +231,7 @@ internal static unsafe class Module1
 				f.Position = fr[i];
 				f.Read(b, 0, 480);
 				int d = 0, h = 0;
-				// VAUX blocks 3 to 5: pack 0x62 is the recording date, 0x63 the time, in BCD
+				// VAUX packs: 0x62 date, 0x63 time, in BCD
 				for (int k = 243; k < 480; k += 80)
 				{
 					for (int j = k; j < k + 75; j += 5)
@@ -285,7 +285,7 @@ internal static unsafe class Module1
 			}
 		}
 		pr.WaitForExit();
-		// Skip, Cancel and cleanup free the trimmer of a stage they changed
+		// else Skip, Cancel or cleanup freed it
 		if (p->m_nTask == nTask && p->m_pTrimmer == t)
 		{
 			TrimmerDv_cleanup(t);
