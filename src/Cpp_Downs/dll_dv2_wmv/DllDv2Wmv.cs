@@ -27,9 +27,9 @@ namespace DllDv2Wmv
 	public class DvProcessor
 		: IDisposable
 	{
-		protected unsafe virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p)
+		protected unsafe virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (p)
+			if (disposing)
 			{
 				MediatorDv * s = m_pMediatorDv;
 				if (s != null)
@@ -55,12 +55,12 @@ namespace DllDv2Wmv
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool DetectComplete()
 		{
-			return *(byte *)((long)m_pMediatorDv + 16) != 0;
+			return m_pMediatorDv->m_bDetectComplete != 0;
 		}
 
 		public unsafe DvProcessor()
 		{
-			MediatorDv * p = (MediatorDv *)Module1.@new(2720u);
+			MediatorDv * p = (MediatorDv *)Module1.@new((uint)sizeof(MediatorDv));
 			bool t = false;
 			MediatorDv * s;
 			try
@@ -114,20 +114,15 @@ namespace DllDv2Wmv
 			MediatorDv * p = m_pMediatorDv;
 			if (p != null)
 			{
-				MediatorDv * p_1 = p;
-				ulong p_2 = (ulong)(*(long *)((long)p_1 + 40));
-				if (p_2 != 0U)
+				TrimmerDv * s = p->m_pTrimmer;
+				if (s != null)
 				{
-					Module1.StopTrimmer(p_2);
-					TrimmerDv * s = (TrimmerDv *)(*(long *)((long)p_1 + 40));
-					if (s != null)
-					{
-						Module1.TrimmerDv_cleanup(s);
-						Module1.delete(s);
-					}
-					*(long *)((long)p_1 + 40) = 0;
+					Module1.StopTrimmer(s);
+					Module1.TrimmerDv_cleanup(s);
+					Module1.delete(s);
+					p->m_pTrimmer = null;
 				}
-				*(int *)((long)p_1 + 68) = 2;
+				p->m_nTask = (int)DllDv2Wmv.TaskType.PrepareNextFile;
 			}
 		}
 
@@ -136,26 +131,21 @@ namespace DllDv2Wmv
 			MediatorDv * p = m_pMediatorDv;
 			if (p != null)
 			{
-				MediatorDv * p_1 = p;
-				ulong p_2 = (ulong)(*(long *)((long)p_1 + 40));
-				if (p_2 != 0U)
+				TrimmerDv * s = p->m_pTrimmer;
+				if (s != null)
 				{
-					Module1.StopTrimmer(p_2);
-					TrimmerDv * s = (TrimmerDv *)(*(long *)((long)p_1 + 40));
-					if (s != null)
-					{
-						Module1.TrimmerDv_cleanup(s);
-						Module1.delete(s);
-					}
-					*(long *)((long)p_1 + 40) = 0;
+					Module1.StopTrimmer(s);
+					Module1.TrimmerDv_cleanup(s);
+					Module1.delete(s);
+					p->m_pTrimmer = null;
 				}
-				*(int *)((long)p_1 + 68) = 6;
+				p->m_nTask = (int)DllDv2Wmv.TaskType.Finished;
 			}
 		}
 
 		public unsafe int TaskProgress()
 		{
-			int p = *(int *)((long)m_pMediatorDv + 72);
+			int p = m_pMediatorDv->m_nProgress;
 			if (p < 0)
 			{
 				p = 0;
@@ -169,7 +159,7 @@ namespace DllDv2Wmv
 
 		public unsafe string TaskName()
 		{
-			int p = *(int *)((long)m_pMediatorDv + 68);
+			int p = m_pMediatorDv->m_nTask;
 			if (p != 0)
 			{
 				if (p != 1)
@@ -212,29 +202,28 @@ namespace DllDv2Wmv
 		public unsafe int TaskNum()
 		{
 			MediatorDv * p = m_pMediatorDv;
-			int p_1 = *(int *)((long)p + 68);
-			switch (p_1)
+			switch (p->m_nTask)
 			{
-				case 8:
-				case 6:
+				case (int)DllDv2Wmv.TaskType.None:
+				case (int)DllDv2Wmv.TaskType.Finished:
 				{
 					return 0;
 				}
 			}
-			return *(int *)((long)p + 64) + 1;
+			return p->m_nFile + 1;
 		}
 
 		public unsafe string TaskFileName()
 		{
 			string s = null;
-			char * @as = (char *)((long)m_pMediatorDv + 96);
-			int t = Module1.lstrlenW(@as);
+			char * sz = m_pMediatorDv->m_szFile;
+			int t = Module1.lstrlenW(sz);
 			int p = 0;
 			if (0 < t)
 			{
 				do
 				{
-					s = string.Concat(s, (char)(*(ushort *)(p * 2 + (long)@as)));
+					s = string.Concat(s, sz[p]);
 					p = p + 1;
 				}
 				while (p < t);
@@ -244,7 +233,7 @@ namespace DllDv2Wmv
 
 		public unsafe TaskType TaskType()
 		{
-			switch (*(int *)((long)m_pMediatorDv + 68))
+			switch (m_pMediatorDv->m_nTask)
 			{
 				case 0:
 				{

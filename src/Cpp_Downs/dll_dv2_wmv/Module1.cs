@@ -78,7 +78,7 @@ internal static unsafe class Module1
 		TrimmerDv * t = p->m_pTrimmer;
 		if (t != null)
 		{
-			StopTrimmer((ulong)t);
+			StopTrimmer(t);
 			TrimmerDv_cleanup(t);
 			delete(t);
 			p->m_pTrimmer = null;
@@ -135,9 +135,9 @@ internal static unsafe class Module1
 		});
 	}
 
-	public static void StopTrimmer(ulong p)
+	public static void StopTrimmer(TrimmerDv * p)
 	{
-		Process pr = (Process)GCHandle.FromIntPtr(((TrimmerDv *)p)->m_hProcess).Target;
+		Process pr = (Process)GCHandle.FromIntPtr(p->m_hProcess).Target;
 		if (!pr.HasExited)
 		{
 			pr.Kill();
