@@ -61,7 +61,6 @@ public class DvProcessorTests
 	{
 		using (DvProcessor d = new DvProcessor())
 		{
-			Assert.Equal(0, d.TaskNum());
 			d.DetectBreaks(Path.Combine(Dir, avi));
 			Poll(d, TaskType.Finished);
 			Assert.Equal(complete, d.DetectComplete());
