@@ -60,7 +60,7 @@ namespace DllDv2Wmv
 
 		public unsafe DvProcessor()
 		{
-			MediatorDv * p = (MediatorDv *)Module1.@new((uint)sizeof(MediatorDv));
+			MediatorDv * p = (MediatorDv *)Module1.@new(sizeof(MediatorDv));
 			bool t = false;
 			MediatorDv * s;
 			try

@@ -40,9 +40,9 @@ internal struct TrimmerDv
 
 internal static unsafe class Module1
 {
-	public static void * @new(uint size)
+	public static void * @new(int size)
 	{
-		return (void *)Marshal.AllocHGlobal((int)size);
+		return (void *)Marshal.AllocHGlobal(size);
 	}
 
 	public static void delete(void * p)
@@ -125,10 +125,9 @@ internal static unsafe class Module1
 		Run(p, 4, () =>
 		{
 			CTrimFrag c = new CTrimFrag();
-			double fps;
 			using (FileStream f = File.OpenRead(str))
 			{
-				c.Stop = Frames(f, out fps).Count / fps;
+				c.Stop = Frames(f, out double fps).Count / fps;
 			}
 			SetFile(p, Path.Combine(str2, Path.GetFileNameWithoutExtension(str) + ".wmv"));
 			Encode(p, str, c, strProfile, 5);
@@ -220,8 +219,7 @@ internal static unsafe class Module1
 		List<CTrimFrag> l = new List<CTrimFrag>();
 		using (FileStream f = File.OpenRead(str))
 		{
-			double fps;
-			List<long> fr = Frames(f, out fps);
+			List<long> fr = Frames(f, out double fps);
 			SetTask(p, 1);
 			byte[] b = new byte[480];
 			DateTime t = DateTime.MinValue, o, n;
@@ -271,15 +269,14 @@ internal static unsafe class Module1
 			return;
 		}
 		Process pr = Process.Start(new ProcessStartInfo("ffmpeg", string.Format(CultureInfo.InvariantCulture, "-y -v error -nostats -progress pipe:1 -ss {0} -i \"{1}\" -t {2} -c:v wmv2 -c:a wmav2 {3} \"{4}\"", c.Start, str, c.Stop - c.Start, strProfile, new string(p->m_szFile))) { UseShellExecute = false, RedirectStandardOutput = true });
-		TrimmerDv * t = (TrimmerDv *)@new((uint)sizeof(TrimmerDv));
+		TrimmerDv * t = (TrimmerDv *)@new(sizeof(TrimmerDv));
 		t->m_hProcess = GCHandle.ToIntPtr(GCHandle.Alloc(pr));
 		p->m_pTrimmer = t;
 		SetTask(p, nTask);
 		string s;
-		long us;
 		while ((s = pr.StandardOutput.ReadLine()) != null)
 		{
-			if (s.StartsWith("out_time_us=") && long.TryParse(s.Substring(12), out us))
+			if (s.StartsWith("out_time_us=") && long.TryParse(s.Substring(12), out long us))
 			{
 				p->m_nProgress = (int)(us / ((c.Stop - c.Start) * 1e4));
 			}
