@@ -68,13 +68,13 @@ internal static unsafe class Module1
 	public static MediatorDv * MediatorDv__MediatorDv(MediatorDv * p)
 	{
 		*p = default(MediatorDv);
-		p->m_nTask = 8;
+		p->m_nTask = (int)TaskType.None;
 		return p;
 	}
 
 	public static void MediatorDv_cleanup(MediatorDv * p)
 	{
-		p->m_nTask = 6;
+		p->m_nTask = (int)TaskType.Finished;
 		TrimmerDv * t = p->m_pTrimmer;
 		if (t != null)
 		{
@@ -94,10 +94,10 @@ internal static unsafe class Module1
 
 	public static void MediatorDv__Detect_Breaks(MediatorDv * p, string str)
 	{
-		Run(p, 0, () =>
+		Run(p, TaskType.PrepareBreaksDetection, () =>
 		{
 			Breaks(p, str);
-			if (p->m_nTask != 6)
+			if (p->m_nTask != (int)TaskType.Finished)
 			{
 				p->m_bDetectComplete = 1;
 			}
@@ -106,23 +106,23 @@ internal static unsafe class Module1
 
 	public static void MediatorDv__Process(MediatorDv * p, string str, string str2, string strProfile)
 	{
-		Run(p, 0, () =>
+		Run(p, TaskType.PrepareBreaksDetection, () =>
 		{
 			List<CTrimFrag> l = Breaks(p, str);
-			SetTask(p, 7);
-			for (int i = 0; i < l.Count && p->m_nTask != 6; i++)
+			SetTask(p, TaskType.PrepareNextStage);
+			for (int i = 0; i < l.Count && p->m_nTask != (int)TaskType.Finished; i++)
 			{
 				p->m_nFile = i;
 				SetFile(p, Path.Combine(str2, Path.GetFileNameWithoutExtension(str) + "_" + (i + 1).ToString("000") + ".wmv"));
-				SetTask(p, 2);
-				Encode(p, str, l[i], strProfile, 3);
+				SetTask(p, TaskType.PrepareNextFile);
+				Encode(p, str, l[i], strProfile, TaskType.Trimming);
 			}
 		});
 	}
 
 	public static void MediatorDv__Full_Encode(MediatorDv * p, string str, string str2, string strProfile)
 	{
-		Run(p, 4, () =>
+		Run(p, TaskType.PrepareFullReencoding, () =>
 		{
 			CTrimFrag c = new CTrimFrag();
 			using (FileStream f = File.OpenRead(str))
@@ -130,7 +130,7 @@ internal static unsafe class Module1
 				c.Stop = Frames(f, out double fps).Count / fps;
 			}
 			SetFile(p, Path.Combine(str2, Path.GetFileNameWithoutExtension(str) + ".wmv"));
-			Encode(p, str, c, strProfile, 5);
+			Encode(p, str, c, strProfile, TaskType.FullReencoding);
 		});
 	}
 
@@ -148,14 +148,14 @@ internal static unsafe class Module1
 		GCHandle.FromIntPtr(p->m_hProcess).Free();
 	}
 
-	private static void Run(MediatorDv * p, int nTask, Action job)
+	private static void Run(MediatorDv * p, TaskType nTask, Action job)
 	{
 		MediatorDv_cleanup(p);
 		p->m_bDetectComplete = 0;
 		p->m_nFile = 0;
 		p->m_nProgress = 0;
 		p->m_szFile[0] = '\0';
-		p->m_nTask = nTask;
+		p->m_nTask = (int)nTask;
 		Thread th = new Thread(() =>
 		{
 			try
@@ -165,20 +165,20 @@ internal static unsafe class Module1
 			catch (IOException)
 			{
 			}
-			p->m_nTask = 6;
+			p->m_nTask = (int)TaskType.Finished;
 		});
 		p->m_hThread = GCHandle.ToIntPtr(GCHandle.Alloc(th));
 		th.Start();
 	}
 
-	private static void SetTask(MediatorDv * p, int nTask)
+	private static void SetTask(MediatorDv * p, TaskType nTask)
 	{
 		int o;
 		do
 		{
 			o = p->m_nTask;
 		}
-		while (o != 6 && Interlocked.CompareExchange(ref p->m_nTask, nTask, o) != o);
+		while (o != (int)TaskType.Finished && Interlocked.CompareExchange(ref p->m_nTask, (int)nTask, o) != o);
 		p->m_nProgress = 0;
 	}
 
@@ -220,11 +220,11 @@ internal static unsafe class Module1
 		using (FileStream f = File.OpenRead(str))
 		{
 			List<long> fr = Frames(f, out double fps);
-			SetTask(p, 1);
+			SetTask(p, TaskType.BreaksDetection);
 			byte[] b = new byte[480];
 			DateTime t = DateTime.MinValue, o, n;
 			CTrimFrag c = null;
-			for (int i = 0; i < fr.Count && p->m_nTask != 6; i++)
+			for (int i = 0; i < fr.Count && p->m_nTask != (int)TaskType.Finished; i++)
 			{
 				f.Position = fr[i];
 				f.Read(b, 0, 480);
@@ -262,9 +262,9 @@ internal static unsafe class Module1
 		return l;
 	}
 
-	private static void Encode(MediatorDv * p, string str, CTrimFrag c, string strProfile, int nTask)
+	private static void Encode(MediatorDv * p, string str, CTrimFrag c, string strProfile, TaskType nTask)
 	{
-		if (p->m_nTask == 6)
+		if (p->m_nTask == (int)TaskType.Finished)
 		{
 			return;
 		}
@@ -283,7 +283,7 @@ internal static unsafe class Module1
 		}
 		pr.WaitForExit();
 		// else Skip, Cancel or cleanup freed it
-		if (p->m_nTask == nTask && p->m_pTrimmer == t)
+		if (p->m_nTask == (int)nTask && p->m_pTrimmer == t)
 		{
 			TrimmerDv_cleanup(t);
 			delete(t);
