@@ -15,7 +15,7 @@ namespace DllDv2Wmv
 		{
 			Start = fr.Start;
 			Stop = fr.Stop;
-        }
+		}
 
 		public CTrimFrag()
 		{
